@@ -14,6 +14,9 @@ internal class Program
             return;
         }
 
+        // As with --tts, requests arrive in UTF-8 whatever the console's code page, so paths keep
+        // their non-ASCII characters.
+        Console.InputEncoding = new UTF8Encoding(false);
         try
         {
             var spokenLanguage = args.FirstOrDefault() ?? "en-US";
@@ -113,7 +116,7 @@ internal static class Tts
                 }
                 var text = (root.TryGetProperty("text", out var textValue) ? textValue.GetString() ?? "" : "").Trim();
                 if (text.Length == 0) throw new InvalidOperationException("Nothing to read aloud.");
-                var candidates = VoicesFor(language);
+                var candidates = language.Length == 0 ? Windows.Media.SpeechSynthesis.SpeechSynthesizer.AllVoices.ToList() : VoicesFor(language);
                 var requested = root.TryGetProperty("voice", out var voiceValue) ? voiceValue.GetString() ?? "" : "";
                 var voice = candidates.FirstOrDefault(c => c.Id == requested);
                 // An unknown or absent voice id silently falls back to the first candidate; only

@@ -9,7 +9,8 @@ public class ProgramTests
 
     static Process Start(params string[] args)
     {
-        var start = new ProcessStartInfo("dotnet", ["Program.dll", .. args]) { RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = AppContext.BaseDirectory };
+        // The console's code page is not UTF-8, as on Windows, while requests are written in UTF-8.
+        var start = new ProcessStartInfo("dotnet", ["Program.dll", .. args]) { RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = AppContext.BaseDirectory, Environment = { ["LC_ALL"] = "C.ISO-8859-1" } };
         return Process.Start(start)!;
     }
 
@@ -30,11 +31,13 @@ public class ProgramTests
         var wav = File.ReadAllBytes(Cards + "004.wav").Concat(new byte[32000]).Concat(File.ReadAllBytes(Cards + "002.wav").Skip(44)).ToArray();
         BitConverter.GetBytes(wav.Length - 8).CopyTo(wav, 4);
         BitConverter.GetBytes(wav.Length - 44).CopyTo(wav, 40);
-        var path = Path.GetTempFileName();
+        var path = Path.GetTempPath() + "café.wav";
         File.WriteAllBytes(path, wav);
         using var program = Start();
         Assert.Equal("en-US", Get(Reply(program), "culture"));
-        Assert.Equal("five five for queen of clubs", Get(Ask(program, new { path }), "text"));
+        // Written as is, since the serializer would escape the é.
+        program.StandardInput.WriteLine($$"""{"path":"{{path}}"}""");
+        Assert.Equal("five five for queen of clubs", Get(Reply(program), "text"));
         File.Delete(path);
     }
 
@@ -88,6 +91,8 @@ public class ProgramTests
         // The header's size counts the whole file, which holds a second of speech or so.
         Assert.Equal(wav.Length - 8, BitConverter.ToInt32(wav, 4));
         Assert.True(wav.Length > 20000);
+        // With no language, a voice of the unfiltered list is taken by its id.
+        Assert.Equal("Portuguese_(Brazil)", Get(Ask(program, new { text = "Hello", voice = "roa/pt-BR" }), "voice"));
     }
 
     [Fact]

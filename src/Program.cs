@@ -79,6 +79,8 @@ internal static class Tts
         var wanted = language.Replace('_', '-').ToLowerInvariant();
         var primary = wanted.Split('-')[0];
         var voices = Windows.Media.SpeechSynthesis.SpeechSynthesizer.AllVoices;
+        // With no language, every installed voice is listed rather than filtered.
+        if (language.Length == 0) return voices.ToList();
         var matching = voices.Where(v => v.Language.ToLowerInvariant() == wanted).ToList();
         // The primary-language fallback runs only when no voice matches the full tag exactly;
         // "pt_BR" is normalised to "pt-br" and may fall back to any "pt" voice.
@@ -109,14 +111,13 @@ internal static class Tts
                 var language = root.TryGetProperty("language", out var langValue) ? langValue.GetString() ?? "" : "";
                 if (root.TryGetProperty("voices", out var voices) && voices.ValueKind == JsonValueKind.True)
                 {
-                    // With no language, every installed voice is listed rather than filtered.
-                    var voiceList = language.Length == 0 ? Windows.Media.SpeechSynthesis.SpeechSynthesizer.AllVoices.ToList() : VoicesFor(language);
+                    var voiceList = VoicesFor(language);
                     Send(new { type = "voices", id, voices = voiceList.Select(Describe) });
                     continue;
                 }
                 var text = (root.TryGetProperty("text", out var textValue) ? textValue.GetString() ?? "" : "").Trim();
                 if (text.Length == 0) throw new InvalidOperationException("Nothing to read aloud.");
-                var candidates = language.Length == 0 ? Windows.Media.SpeechSynthesis.SpeechSynthesizer.AllVoices.ToList() : VoicesFor(language);
+                var candidates = VoicesFor(language);
                 var requested = root.TryGetProperty("voice", out var voiceValue) ? voiceValue.GetString() ?? "" : "";
                 var voice = candidates.FirstOrDefault(c => c.Id == requested);
                 // An unknown or absent voice id silently falls back to the first candidate; only
